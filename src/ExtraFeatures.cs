@@ -252,7 +252,7 @@ namespace RobRunTurkce
             try { inst = new Installer(game, _ => { }, backupRoot, null); st = inst.GetStatus(); }
             catch { OpenMain(game); return; }
             // Çevrilmemiş veya oyun açık → normal davranış
-            if (st == Installer.PatchStatus.Missing) { OpenMain(game); return; }
+            if (st == Installer.PatchStatus.NotInstalled) { OpenMain(game); return; }
             // Missing patch or a running game opens the main window instead of patching
             // automatically.
             if (inst.GameRunning()) { OpenMain(game); return; }

@@ -167,7 +167,7 @@ namespace RobRunTurkce {
 				Title = WikiView.TitleOf (target) + " · ROB RUN 攻略";
 			}
 			this.back.Visibility = history.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-			body.Content = owner.BuildDetail (target, o => Nav (o), compact: false);
+			body.Content = owner.BuildDetail (target, o => Nav (o), main: false);
 			body.ScrollToTop ();
 		}
 	}

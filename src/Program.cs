@@ -39,7 +39,9 @@ namespace RobRunTurkce {
 			// Any single known command switches to console mode. Options such as --oyun alone
 			// still open the GUI.
 			if (args.Any (a => CliCommands.Contains (a))) return RunCli (args);
-
+			return RunGui (args);
+		}
+		static int RunGui (string[] args) {
 			System.Windows.Forms.Application.EnableVisualStyles ();
 			var app = new System.Windows.Application {
 				ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose

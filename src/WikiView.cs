@@ -518,7 +518,7 @@ namespace RobRunTurkce
             if (cats.Count < 2) { chipScroll.Visibility = Visibility.Collapsed; return; }
             chipScroll.Visibility = Visibility.Visible;
             string group = "wikichip" + sec;
-            if (sec != SecTree) Chip("", null);
+            if (sec != SecTree) Chip("全部", null);
             foreach (var c in cats) Chip(c, c);
 
             void Chip(string label, string value)

@@ -43,7 +43,7 @@ namespace RobRunTurkce
             try
             {
                 BundleFileInstance bun = BundleIO.Open(am, src);
-                int dirIndex = Enumerable.Range(0, bun.file.BlockAndDirInfo.DirectoryInfos.Count).First(bun.file.IsAssetsFile);
+                int dirIndex = StringTablePatcher.AssetsIndex(bun);
                 AssetsFileInstance inst = am.LoadAssetsFileFromBundle(bun, dirIndex, false);
                 FontFamily cjk = null;
                 foreach (var (info, font) in Fonts(am, inst))
@@ -95,7 +95,7 @@ namespace RobRunTurkce
             try
             {
                 BundleFileInstance bun = BundleIO.Open(am, bundlePath);
-                int dirIndex = Enumerable.Range(0, bun.file.BlockAndDirInfo.DirectoryInfos.Count).First(bun.file.IsAssetsFile);
+                int dirIndex = StringTablePatcher.AssetsIndex(bun);
                 AssetsFileInstance inst = am.LoadAssetsFileFromBundle(bun, dirIndex, false);
                 foreach (var (info, font) in Fonts(am, inst))
                 {

@@ -571,7 +571,7 @@ namespace RobRunTurkce
             log("安装完成。游戏内语言保持 English 即可（中文文本会在进入游戏时自动生效）。");
         }
 
-        private static string HashBytes(byte[] data)
+        internal static string HashBytes(byte[] data)
         {
             using (SHA256 sha = SHA256.Create())
                 return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();

@@ -147,7 +147,8 @@ namespace RobRunTurkce
             return byKey;
         }
 
-        private static int AssetsIndex(BundleFileInstance bun)
+        /// <summary>The index of the bundle's (first) assets file entry.</summary>
+        internal static int AssetsIndex(BundleFileInstance bun)
         {
             return Enumerable.Range(0, bun.file.BlockAndDirInfo.DirectoryInfos.Count).First(i => bun.file.IsAssetsFile(i));
         }

@@ -121,9 +121,7 @@ namespace RobRunTurkce
         {
             Json.Obj p = Part(info.Data, part);
             byte[] bytes = Fetch(new Uri(info.Feed, (string)p["adres"]), timeoutMs);
-            string hash;
-            using (SHA256 sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "");
-            if (!string.Equals(hash, p["sha256"] as string, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Installer.HashBytes(bytes), p["sha256"] as string, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("下载的文件 " + p["adres"] + " 校验失败（SHA-256 不符），未保存。");
             return bytes;
         }

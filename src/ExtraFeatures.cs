@@ -157,9 +157,10 @@ namespace RobRunTurkce
             // Late-bound COM through the ProgID.
             Type shellType = Type.GetTypeFromProgID("WScript.Shell");
             Object shell = Activator.CreateInstance(shellType);
+            Object link = null;
             try
             {
-                Object link = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new Object[] { path });
+                link = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new Object[] { path });
                 Type lt = link.GetType();
                 Action<String, String> Set = delegate(String prop, String value) { lt.InvokeMember(prop, BindingFlags.SetProperty, null, link, new Object[] { value }); };
                 Set("TargetPath", target); Set("Arguments", args);
@@ -167,10 +168,9 @@ namespace RobRunTurkce
                 // ",0" selects the first icon resource in the exe.
                 Set("IconLocation", target + ",0"); Set("Description", description);
                 lt.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
-                // The link is released before the shell in the finally below.
-                Marshal.FinalReleaseComObject(link);
             }
-            finally { Marshal.FinalReleaseComObject(shell); }
+            // The link, when created, is released before the shell, also when a step above fails.
+            finally { if (link != null) Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(shell); }
         }
     }
     // Oyun üstünden küçük başlatma penceresi.

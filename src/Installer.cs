@@ -495,7 +495,8 @@ namespace RobRunTurkce
             {
                 // 旧版本曾替换游戏文件 / 运行时缓存。覆盖翻译文件前先清理残留。
                 log("  发现旧版本安装残留，尝试恢复游戏文件");
-                RestoreLegacy(old);
+                if (old.IsCacheMethod) foreach (FileState f in old.Files) DeleteCacheFile(old.CacheDir, f.Name);
+                else RestoreLegacy(old);
                 old = null;
                 log(("  如仍提示文件被修改，请先在 Steam 验证文件完整性：" + VerifyHint));
             }

@@ -40,14 +40,14 @@ namespace RobRunTurkce {
 			// At most one map window exists at a time; a second request only activates the
 			// existing one.
 			foreach (var w in open.ToArray ()) if (w.map != null) { w.Activate (); return; }
-			var pip = new PipWindow (owner, new WikiMap (m, wiki)) { Width = 640, Height = 560 };
+			var pip = new PipWindow (owner, new WikiMap (m, wiki));
 			pip.heading.Text = "LOOTY BAY 地图";
 			pip.Show ();
 		}
 		static Brush B (string hex) { var b = new System.Windows.Media.SolidColorBrush ((Color)System.Windows.Media.ColorConverter.ConvertFromString (hex)); b.Freeze (); return b; }
 		PipWindow (WikiView owner, WikiMap map) {
 			this.owner = owner; this.map = map;
-			Title = "ROB RUN 攻略"; Width = 400; Height = 640; MinWidth = 300; MinHeight = 260;
+			Title = "ROB RUN 攻略"; Width = map != null ? 640 : 400; Height = map != null ? 560 : 640; MinWidth = 300; MinHeight = 260;
 			// AllowsTransparency requires WindowStyle.None; the rounded border and shadow drawn
 			// inside the margin depend on the transparent background.
 			WindowStyle = WindowStyle.None; AllowsTransparency = true;
@@ -136,7 +136,7 @@ namespace RobRunTurkce {
 			};
 			KeyDown += (s, e) => { if (e.Key == System.Windows.Input.Key.Escape) Close (); };
 			Loaded += (s, e) => BeginAnimation (OpacityProperty,
-				new System.Windows.Media.Animation.DoubleAnimation (0, 1, System.TimeSpan.FromMilliseconds (180)));
+				new System.Windows.Media.Animation.DoubleAnimation (0, 1, System.TimeSpan.FromMilliseconds (180)) { FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop });
 			open.Add (this);
 			Closed += (s, e) => open.Remove (this);
 		}

@@ -345,9 +345,9 @@ namespace RobRunTurkce
         /// <summary>Haritanın o noktasını verilen zumla görünür alanın ortasına kaydırarak getirir.</summary>
         public void CenterOn(double x, double y, double zoom = 1.1)
         {
-            // Before the first layout there is no size to centre against, so the call is retried
-            // at Loaded priority until the viewport has a width.
-            if (viewport.ActualWidth <= 0) { Dispatcher.BeginInvoke(new Action(() => CenterOn(x, y, zoom)), DispatcherPriority.Loaded); return; }
+            // Before the first layout, or while the map is hidden, there is no size to centre
+            // against, so the call is retried once the viewport's size changes.
+            if (viewport.ActualWidth <= 0) { SizeChangedEventHandler retry = null; retry = (s, e) => { viewport.SizeChanged -= retry; CenterOn(x, y, zoom); }; viewport.SizeChanged += retry; return; }
             SetScale(zoom);
             // Sınırlamadan önceki hedef: pan gerçekten o ölçüye geçmiş oluyor. Sınır sonradan keser.
             var tx = ViewW / 2 - x * scale.ScaleX;

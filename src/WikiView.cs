@@ -721,7 +721,7 @@ namespace RobRunTurkce
             peekCurrent = target;
             peekTitle.Text = KindLabel(target);
             peekBack.Visibility = peekHistory.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-            peekBody.Content = BuildDetail(target, Peek, main: true);
+            peekBody.Content = BuildDetail(target, Peek, main: false);
             peekBody.ScrollToTop();
         }
 

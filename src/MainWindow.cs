@@ -321,9 +321,7 @@ namespace RobRunTurkce
             for (int sec = 0; sec < names.Length; sec++)
             {
                 // The sections WikiView leaves out of its side bar are skipped, as Show would.
-                bool shown = sec == 6 ? d.Map != null : sec == 7 || sec == 8 ? d.Guides != null
-                           : sec == 9 ? (d.Guides?.Base.Count ?? 0) > 0 : true;
-                if (!shown) continue;
+                if (!w.wiki.Available(sec)) continue;
                 w.wiki.Show(sec);
                 Shot(w.root, dir, "02-gonglue-" + sec + "-" + names[sec] + ".png");
             }

@@ -24,18 +24,7 @@ namespace RobRunTurkce
         /// </summary>
         public static Translations LoadActive()
         {
-            Translations embedded = Parse(Program.ReadResource("ceviri.json"));
-            try
-            {
-                string saved = Path.Combine(Updater.DataRoot, "ceviri.json");
-                if (File.Exists(saved))
-                {
-                    Translations copy = LoadFile(saved);
-                    if (Updater.ParseVersion(copy.Version) > Updater.ParseVersion(embedded.Version)) return copy;
-                }
-            }
-            catch { }
-            return embedded;
+            return Updater.Active("ceviri.json", Parse, t => t.Version);
         }
 
         public static Translations LoadFile(string path)

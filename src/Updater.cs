@@ -91,12 +91,32 @@ namespace RobRunTurkce
         public static void UpdateApp(UpdateInfo info, string args, int timeoutMs)
         {
             byte[] bytes = Download(info, "uygulama", timeoutMs);
+            CleanupOld();
             string old = Exe + ".old";
-            if (File.Exists(old)) File.Delete(old);
             File.Move(Exe, old);
             try { File.WriteAllBytes(Exe, bytes); }
             catch { File.Move(old, Exe); throw; }
             Process.Start(new ProcessStartInfo(Exe, args) { UseShellExecute = false });
+        }
+
+        /// <summary>
+        /// The file embedded in the program under fileName, or the copy Save left in DataRoot when
+        /// that copy reads and its version is newer. A copy that cannot be read is ignored.
+        /// </summary>
+        internal static T Active<T>(string fileName, Func<string, T> parse, Func<T, string> version)
+        {
+            T embedded = parse(Program.ReadResource(fileName));
+            try
+            {
+                string saved = Path.Combine(DataRoot, fileName);
+                if (File.Exists(saved))
+                {
+                    T copy = parse(File.ReadAllText(saved, Encoding.UTF8));
+                    if (ParseVersion(version(copy)) > ParseVersion(version(embedded))) return copy;
+                }
+            }
+            catch { }
+            return embedded;
         }
 
         public static void CleanupOld()

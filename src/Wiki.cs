@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
-using System.Text;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
@@ -28,25 +26,7 @@ namespace RobRunTurkce
         /// The embedded guide, or the updater's saved copy when that copy loads and its version is
         /// newer than the embedded one.
         /// </summary>
-        public static Wiki LoadActive()
-        {
-            var embedded = Parse(Program.ReadResource("wiki.json"));
-            try
-            {
-                string saved = Path.Combine(Updater.DataRoot, "wiki.json");
-                if (File.Exists(saved))
-                {
-                    var newer = Parse(File.ReadAllText(saved, Encoding.UTF8));
-                    if (Updater.ParseVersion(newer.Version) > Updater.ParseVersion(embedded.Version))
-                        return newer;
-                }
-            }
-            catch (Exception)
-            {
-                // 保存的副本无法读取时使用内嵌攻略。
-            }
-            return embedded;
-        }
+        public static Wiki LoadActive() => Updater.Active("wiki.json", Parse, w => w.Version);
 
         /// <summary>An embedded picture of that name, or null; the views draw a letter instead.</summary>
         public static ImageSource Icon(string name)

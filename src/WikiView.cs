@@ -197,7 +197,7 @@ namespace RobRunTurkce
             Show(w.Guides != null ? SecGuide : SecItems);
         }
 
-        bool Available(int sec) => sec switch
+        internal bool Available(int sec) => sec switch
         {
             SecBase => (w.Guides?.Base.Count ?? 0) > 0,
             SecMap => w.Map != null,

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using AssetsTools.NET;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -48,7 +47,7 @@ namespace RobRunTurkce
             ("累计型设备", "\uE916", "#FFB340"),
             ("地产与基地", "\uE81D", "#AC8E68"),
         };
-        static readonly int[] NavOrder = { 7, 9, 0, 6, 2, 1, 8, 3, 4, 5 };
+        static readonly int[] NavOrder = { SecGuide, SecBase, SecItems, SecMap, SecTree, SecWeapons, SecDevices, SecBarters, SecBuildings, SecRobberies };
         const int SecItems = 0, SecWeapons = 1, SecTree = 2, SecBarters = 3, SecBuildings = 4,
                   SecRobberies = 5, SecMap = 6, SecGuide = 7, SecDevices = 8, SecBase = 9;
 
@@ -75,7 +74,7 @@ namespace RobRunTurkce
         bool mainContext = true;
         const double MapCardWidth = 320;
         Action<object> linkOpen;
-        object building;
+        object subject;
         readonly Border peek = new Border();
         readonly ScrollViewer peekBody = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         readonly TextBlock peekTitle = new TextBlock();
@@ -264,10 +263,9 @@ namespace RobRunTurkce
                     Margin = new Thickness(0, 0, 0, 2), Background = Brushes.Transparent,
                     Child = row, Cursor = Cursors.Hand
                 };
-                int sec2 = sec;
-                item.MouseEnter += (s, e) => { if (section != sec2) item.Background = B("#1FFFFFFF"); };
-                item.MouseLeave += (s, e) => { if (section != sec2) item.Background = Brushes.Transparent; };
-                item.MouseLeftButtonUp += (s, e) => Show(sec2);
+                item.MouseEnter += (s, e) => { if (section != sec) item.Background = B("#1FFFFFFF"); };
+                item.MouseLeave += (s, e) => { if (section != sec) item.Background = Brushes.Transparent; };
+                item.MouseLeftButtonUp += (s, e) => Show(sec);
                 navItems[sec] = item;
                 navStack.Children.Add(item);
             }
@@ -308,7 +306,7 @@ namespace RobRunTurkce
             search.Margin = new Thickness(32, 0, 10, 0);
             search.SelectionBrush = Blue;
             search.FocusVisualStyle = null;
-                        search.TextChanged += (s, e) =>
+            search.TextChanged += (s, e) =>
             {
                 searchHint.Visibility = search.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
                 if (section == SecMap) mapView?.SetQuery(search.Text); else ApplyFilter();
@@ -614,13 +612,13 @@ namespace RobRunTurkce
         /// кнопкой «перейти», во всплывающем просмотре ведёт по цепочке дальше).</summary>
         public StackPanel BuildDetail(object tag, Action<object> open, bool main = false)
         {
-            var saved = (linkOpen, mainContext, building);
+            var saved = (linkOpen, mainContext, subject);
             linkOpen = open; mainContext = main;
-            this.building = tag is GuideItem gi ? gi.Value : tag;
+            this.subject = tag is GuideItem gi ? gi.Value : tag;
             var sp = new StackPanel { Margin = new Thickness(0, 0, 10, 10) };
             try
             {
-                switch (building)
+                switch (subject)
                 {
                     case WItem i: ItemDetail(sp, i); break;
                     case WWeapon x: WeaponDetail(sp, x); break;
@@ -632,12 +630,12 @@ namespace RobRunTurkce
                     case WObj o: ObjDetail(sp, o); break;
                     case WDevice d: DeviceDetail(sp, d); break;
                     case WArticle a: ArticleDetail(sp, a); break;
-                    default: GuideDetail(sp, building); break;
+                    default: GuideDetail(sp, subject); break;
                 }
             }
             finally
             {
-                (linkOpen, mainContext, building) = saved;
+                (linkOpen, mainContext, subject) = saved;
             }
             return sp;
         }
@@ -771,7 +769,7 @@ namespace RobRunTurkce
             int pos = 0;
             foreach (var (start, len, target) in Links.Find(text))
             {
-                if (target == building) continue;
+                if (target == subject) continue;
                 if (start > pos) tb.Inlines.Add(new Run(text.Substring(pos, start - pos)));
                 var run = new Run(text.Substring(start, len));
                 var link = new Hyperlink(run)
@@ -845,10 +843,10 @@ namespace RobRunTurkce
             Grid.SetColumn(text, 1); grid.Children.Add(text);
 
             // В отдельном окне уже нечего разворачивать.
-            if (mainContext && building != null)
+            if (mainContext && subject != null)
             {
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                var target = building;
+                var target = subject;
                 var pip = IconButton("\uE8A7", "在独立窗口打开（悬浮在游戏上方）",
                     () => PipWindow.Open(this, target));
                 pip.VerticalAlignment = VerticalAlignment.Top;
@@ -1032,7 +1030,7 @@ namespace RobRunTurkce
 
         IEnumerable<(string, string, string, Action)> RefRows(IEnumerable<WRef> refs,
             Func<WRef, string> value = null) =>
-            refs.Select(r => ((string)(r.Icon ?? ItemIcon(r.ItemId)), r.Name, value?.Invoke(r), OpenItem(r.ItemId)));
+            refs.Select(r => (r.Icon ?? ItemIcon(r.ItemId), r.Name, value?.Invoke(r), OpenItem(r.ItemId)));
 
         int MapCount(string itemId)
         {
@@ -1085,7 +1083,7 @@ namespace RobRunTurkce
                 (Action)(() => mapView.CenterOn(d.Item2, d.Item3, 0.6)))));
             Header(sp, "重要地点");
             Card(sp, w.Map.Groups.Select(g => ((string)null, g.Name,
-                (string)w.Map.Pois.Count(p => p.Group == g.Id).ToString(), (Action)null)));
+                w.Map.Pois.Count(p => p.Group == g.Id).ToString(), (Action)null)));
             detail.Content = sp;
             detail.ScrollToTop();
         }
@@ -1167,8 +1165,8 @@ namespace RobRunTurkce
             if (o.Loot.Count > 0)
             {
                 Header(sp, "会刷出的物品");
-                Card(sp, o.Loot.Select(l => ((string)ItemIcon(l.Item1), ItemName(l.Item1),
-                    (string)(l.Item3 > 0 ? l.Item2 == l.Item3 ? $"× {l.Item3}" : $"× {l.Item2}–{l.Item3}" : null), OpenItem(l.Item1))));
+                Card(sp, o.Loot.Select(l => (ItemIcon(l.Item1), ItemName(l.Item1),
+                    l.Item3 > 0 ? l.Item2 == l.Item3 ? $"× {l.Item3}" : $"× {l.Item2}–{l.Item3}" : null, OpenItem(l.Item1))));
             }
         }
 
@@ -1411,7 +1409,7 @@ namespace RobRunTurkce
             Hero(sp, b.Icon, b.Name, res?.En, res?.Rarity, res?.Color, "Takas");
             Para(sp, b.Usage, 18);
             Header(sp, "Gerekenler");
-            Card(sp, b.Inputs.Select(x => ((string)x.Icon, x.Name,
+            Card(sp, b.Inputs.Select(x => (x.Icon, x.Name,
                 x.ItemId == "cash_1" ? Wiki.Money(x.Qty) : "× " + x.Qty.ToString("N0", Tr), OpenItem(x.ItemId))));
             if (b.Npc != null)
             {

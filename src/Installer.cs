@@ -460,7 +460,7 @@ namespace RobRunTurkce
                 if (curHash == f.Patched && File.Exists(bak) && Sha256(bak) == f.Original)
                 {
                     ReplaceFile(bak, cur);
-                    log(("  " + f.Name + ": 已从备份恢复为原版"));
+                    log("  " + f.Name + ": 已从备份恢复为原版");
                 }
                 else
                 {
@@ -498,7 +498,7 @@ namespace RobRunTurkce
                 if (old.IsCacheMethod) foreach (FileState f in old.Files) DeleteCacheFile(old.CacheDir, f.Name);
                 else RestoreLegacy(old);
                 old = null;
-                log(("  如仍提示文件被修改，请先在 Steam 验证文件完整性：" + VerifyHint));
+                log("  如仍提示文件被修改，请先在 Steam 验证文件完整性：" + VerifyHint);
             }
 
             string enPath = Path.Combine(bdir, "localization-string-tables-english(unitedstates)(en-us)_assets_all.bundle");
@@ -535,9 +535,9 @@ namespace RobRunTurkce
             log("3/4 生成中文目录清单（主清单副本，游戏目录文件不改动）...");
             byte[] cb = File.ReadAllBytes(catalog);
             int ch = PatchNames(cb);
-            log(("     已改写 " + ch + " 处 bundle 地址 → _zh0 中文副本"));
-            string hashOut = Path.Combine(CacheDir, cat.Name + ".bin");
-            string hashHash = Path.Combine(CacheDir, cat.Name + ".hash");
+            log("     已改写 " + ch + " 处 bundle 地址 → _zh0 中文副本");
+            string binOut = Path.Combine(CacheDir, cat.Name + ".bin");
+            string hashOut = Path.Combine(CacheDir, cat.Name + ".hash");
 
             st.Files.Add(new FileState { Name = cat.Name + ".bin", Patched = HashBytes(cb) });
             // The .hash entry has no patched hash. It is a copy of the game's own hash file, so
@@ -555,20 +555,20 @@ namespace RobRunTurkce
             }
             if (Directory.Exists(CacheDir))
                 foreach (string f in Directory.GetFiles(CacheDir, "catalog_*"))
-                    if (!f.Equals(hashOut, StringComparison.OrdinalIgnoreCase) &&
-                        !f.Equals(hashHash, StringComparison.OrdinalIgnoreCase))
+                    if (!f.Equals(binOut, StringComparison.OrdinalIgnoreCase) &&
+                        !f.Equals(hashOut, StringComparison.OrdinalIgnoreCase))
                         DeleteCacheFile(CacheDir, Path.GetFileName(f));
             // The state is saved before the catalog copy is written. If the catalog write then
             // fails, GetStatus reports Outdated instead of NotInstalled, and Uninstall still knows
             // to clean up.
             SaveState(st);
             Directory.CreateDirectory(CacheDir);
-            File.WriteAllBytes(hashOut, cb);
+            File.WriteAllBytes(binOut, cb);
             // The cache hash is copied from the game's remote hash, so both hash files match.
             // GetStatus also checks that the .bin and .hash files named after the current catalog
             // exist in CacheDir.
-            File.Copy(cat.RemoteHash, hashHash, true);
-            log(("     目录清单: " + CacheDir));
+            File.Copy(cat.RemoteHash, hashOut, true);
+            log("     目录清单: " + CacheDir);
             log("安装完成。游戏内语言保持 English 即可（中文文本会在进入游戏时自动生效）。");
         }
 
@@ -623,7 +623,7 @@ namespace RobRunTurkce
                     log("已还原：游戏文件恢复为原版（英文）。");
                     return;
                 }
-                log(("部分文件无法自动还原。彻底解决：" + VerifyHint + "。"));
+                log("部分文件无法自动还原。彻底解决：" + VerifyHint + "。");
             }
             else
             {

@@ -62,8 +62,7 @@ namespace RobRunTurkce {
 			}
 			// Old update leftovers are cleaned up on a background thread, so a failure or a slow
 			// disk never delays or ends startup.
-			var t = new System.Threading.Thread (() => { try { Updater.CleanupOld (); } catch { } }) { IsBackground = true };
-			t.Start ();
+			new System.Threading.Thread (() => { try { Updater.CleanupOld (); } catch { } }) { IsBackground = true }.Start ();
 
 			var win = new MainWindow (Arg (args, "--oyun"), Arg (args, "--otomatik"), Arg (args, "--yedek-klasoru"));
 			app.Run (win);

@@ -228,7 +228,7 @@ namespace RobRunTurkce
                 IntPtr h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
                 // Return values are ignored and any failure is swallowed, so the window still
                 // opens without these attributes.
-                try { int round = 1; DwmSetWindowAttribute(h, 20, ref round, 4); int blur = 2; DwmSetWindowAttribute(h, 33, ref blur, 4); } catch { }
+                try { int dark = 1; DwmSetWindowAttribute(h, 20, ref dark, 4); int round = 2; DwmSetWindowAttribute(h, 33, ref round, 4); } catch { }
             };
             // Work starts only after the first render, so the window is painted before checks
             // begin. As a background thread it cannot keep the process alive.
@@ -360,8 +360,8 @@ namespace RobRunTurkce
             // This method touches controls directly, so it must run on the UI thread.
             status.Text = title; detail.Text = text + "\n游戏将以英文启动；可打开本程序点击「重新安装」。";
             bar.Visibility = Visibility.Hidden; buttons.Visibility = Visibility.Visible;
-            buttons.Children.Add(eg("打开主程序", "SecondaryButton", delegate { OpenMain(game); }));
-            buttons.Children.Add(eg("仍然启动游戏", "PrimaryButton", delegate { StartGame(dryRun); Close(); }, 10));
+            buttons.Children.Add(StyledButton("打开主程序", "SecondaryButton", delegate { OpenMain(game); }));
+            buttons.Children.Add(StyledButton("仍然启动游戏", "PrimaryButton", delegate { StartGame(dryRun); Close(); }, 10));
         }
         void OpenMain(String game)
         {
@@ -375,11 +375,10 @@ namespace RobRunTurkce
                 w.Show(); Close();
             });
         }
-        internal static System.Windows.Controls.Button eg(String t, String style, Action a, double ml = 0)
+        internal static System.Windows.Controls.Button StyledButton(String t, String style, Action a, double marginLeft = 0)
         {
-            var b = new System.Windows.Controls.Button { Content = t, Margin = new Thickness(ml, 0, 0, 0) };
-            // A missing style resource leaves the default button look. ml is the left margin
-            // separating buttons.
+            var b = new System.Windows.Controls.Button { Content = t, Margin = new Thickness(marginLeft, 0, 0, 0) };
+            // A missing style resource leaves the default button look. marginLeft separates buttons.
             var s = System.Windows.Application.Current.TryFindResource(style) as System.Windows.Style; if (s != null) b.Style = s;
             b.Click += delegate { a(); }; return b;
         }

@@ -130,7 +130,7 @@ namespace RobRunTurkce
             page.Children.Add(new TextBlock { Text = "汉化安装", FontFamily = Display, FontSize = 26, FontWeight = FontWeights.Bold });
             page.Children.Add(new TextBlock { Text = "把简体中文翻译装入 ROB RUN。游戏内语言保持 English 即可。", FontSize = 12.5, Foreground = Secondary, Margin = new Thickness(0, 2, 0, 0) });
 
-            choose = LauncherWindow.eg("选择其他目录", "SecondaryButton", ChooseFolder, 12);
+            choose = LauncherWindow.StyledButton("选择其他目录", "SecondaryButton", ChooseFolder, 12);
             var gameRow = new DockPanel();
             DockPanel.SetDock(choose, Dock.Right); gameRow.Children.Add(choose);
             gameRow.Children.Add(gameText);
@@ -144,10 +144,10 @@ namespace RobRunTurkce
             accept.Unchecked += (s, e) => UpdateButtons();
             page.Children.Add(Card("风险条款", terms));
 
-            install = LauncherWindow.eg("一键汉化", "PrimaryButton", () => Run("kur", true));
-            reinstall = LauncherWindow.eg("重新安装", "SecondaryButton", () => Run("yeniden-kur", true), 8);
-            restore = LauncherWindow.eg("还原原版", "SecondaryButton", () => Run("kaldir", true), 8);
-            closeGame = LauncherWindow.eg("关闭游戏", "SecondaryButton", () =>
+            install = LauncherWindow.StyledButton("一键汉化", "PrimaryButton", () => Run("kur", true));
+            reinstall = LauncherWindow.StyledButton("重新安装", "SecondaryButton", () => Run("yeniden-kur", true), 8);
+            restore = LauncherWindow.StyledButton("还原原版", "SecondaryButton", () => Run("kaldir", true), 8);
+            closeGame = LauncherWindow.StyledButton("关闭游戏", "SecondaryButton", () =>
             {
                 Log("正在请求 ROB RUN 退出…");
                 Work(inst => Log(inst.CloseGame() ? "游戏已退出。" : "游戏仍在运行，请在游戏内退出后再试。"));
@@ -204,7 +204,7 @@ namespace RobRunTurkce
 
         static Button Link(string text, string url, double ml)
         {
-            var b = LauncherWindow.eg(text, "SecondaryButton", () =>
+            var b = LauncherWindow.StyledButton(text, "SecondaryButton", () =>
             {
                 try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
             }, ml);

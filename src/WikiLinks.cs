@@ -128,7 +128,7 @@ public sealed class WikiLinks
                 FindRef(d, [d.HowToFill, d.WhenFull, string.Join(" ", d.Barters)]);
         }
         if (w.Map != null)
-            foreach (var p in w.Map!.Pois)
+            foreach (var p in w.Map.Pois)
             {
                 // The Drill and Usb requirements may be null; the ?. check skips them.
                 foreach (var k in p.Keys)

@@ -332,14 +332,14 @@ namespace RobRunTurkce
         {
             // Height uses ScaleX on purpose; scale is always set uniformly, so ScaleX equals
             // ScaleY.
-            var w = map.Width * scale.ScaleX; var m = map.Height * scale.ScaleX;
+            var w = map.Width * scale.ScaleX; var h = map.Height * scale.ScaleX;
             var vw = ViewW; var vh = viewport.ActualHeight;
             var keep = 80; // haritanın en az bu kadarı ekranda kalsın
             // When the scaled map plus an 80-unit margin on both sides fits the visible width, it
             // is centred; otherwise pan stays between vw - w - 80 and 80, so at least 80 units of
             // map stay on screen.
             pan.X = w + keep * 2 < vw ? (vw - w) / 2 : Math.Min(keep, Math.Max(vw - w - keep, pan.X));
-            pan.Y = m + keep * 2 < vh ? (vh - m) / 2 : Math.Min(keep, Math.Max(vh - m - keep, pan.Y));
+            pan.Y = h + keep * 2 < vh ? (vh - h) / 2 : Math.Min(keep, Math.Max(vh - h - keep, pan.Y));
         }
 
         /// <summary>Haritanın o noktasını verilen zumla görünür alanın ortasına kaydırarak getirir.</summary>

@@ -34,7 +34,7 @@ namespace RobRunTurkce
         static readonly Brush Blue = B("#0A84FF");
         static Brush Rarity(string hex) => string.IsNullOrEmpty(hex) ? Brushes.Transparent : B(hex);
 
-        static readonly (string, string, string)[] Sections =
+        static readonly (string Name, string Glyph, string Color)[] Sections =
         {
             ("物品", "\uE7B8", "#0A84FF"),
             ("Silahlar", "\uE945", "#FF453A"),
@@ -228,16 +228,16 @@ namespace RobRunTurkce
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
                 var a = Color.FromRgb(
-                    (byte)Math.Min(255, C(Sections[sec].Item3).R + 28),
-                    (byte)Math.Min(255, C(Sections[sec].Item3).G + 28),
-                    (byte)Math.Min(255, C(Sections[sec].Item3).B + 28));
+                    (byte)Math.Min(255, C(Sections[sec].Color).R + 28),
+                    (byte)Math.Min(255, C(Sections[sec].Color).G + 28),
+                    (byte)Math.Min(255, C(Sections[sec].Color).B + 28));
                 var box = new Border
                 {
                     Width = 24, Height = 24, CornerRadius = new CornerRadius(6),
-                    Background = new LinearGradientBrush(a, C(Sections[sec].Item3), 90),
+                    Background = new LinearGradientBrush(a, C(Sections[sec].Color), 90),
                     Child = new TextBlock
                     {
-                        Text = Sections[sec].Item2, FontFamily = Icons, FontSize = 12,
+                        Text = Sections[sec].Glyph, FontFamily = Icons, FontSize = 12,
                         Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center
                     }
@@ -245,7 +245,7 @@ namespace RobRunTurkce
                 row.Children.Add(box);
                 var name = new TextBlock
                 {
-                    Text = Sections[sec].Item1, FontSize = 13.5, Margin = new Thickness(10, 0, 0, 0),
+                    Text = Sections[sec].Name, FontSize = 13.5, Margin = new Thickness(10, 0, 0, 0),
                     VerticalAlignment = VerticalAlignment.Center, Foreground = Label,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
@@ -332,7 +332,7 @@ namespace RobRunTurkce
             section = sec;
             UpdateNav();
             if (switched) { chip = null; search.Text = ""; }
-            title.Text = Sections[sec].Item1;
+            title.Text = Sections[sec].Name;
             searchHint.Text = sec == SecMap ? "搜索地图（建筑、物品…）" : "Ara";
             SetMapMode(sec == SecMap);
             if (sec == SecMap)
@@ -1035,7 +1035,7 @@ namespace RobRunTurkce
         int MapCount(string itemId)
         {
             if (w.Map == null) return 0;
-            return w.Map.Objects.Count(o => o.Loot.Any(l => l.Item1 == itemId)) +
+            return w.Map.Objects.Count(o => o.Loot.Any(l => l.Id == itemId)) +
                    w.Map.Pois.Count(p => p.Loot.Any(l => l.Id == itemId));
         }
 
@@ -1153,7 +1153,7 @@ namespace RobRunTurkce
         void ObjDetail(StackPanel sp, WObj o)
         {
             var layer = w.Map.Layers.FirstOrDefault(l => l.Id == o.Layer);
-            Hero(sp, o.Loot.Select(l => ItemIcon(l.Item1)).FirstOrDefault(x => x != null), o.Name, null,
+            Hero(sp, o.Loot.Select(l => ItemIcon(l.Id)).FirstOrDefault(x => x != null), o.Name, null,
                 layer?.Name, layer?.Color, null, "\uE707", layer?.Color);
             var poi = w.Map.Pois.FirstOrDefault(p => p.Name == o.Building);
             Header(sp, "Konum");
@@ -1165,8 +1165,8 @@ namespace RobRunTurkce
             if (o.Loot.Count > 0)
             {
                 Header(sp, "会刷出的物品");
-                Card(sp, o.Loot.Select(l => (ItemIcon(l.Item1), ItemName(l.Item1),
-                    l.Item3 > 0 ? l.Item2 == l.Item3 ? $"× {l.Item3}" : $"× {l.Item2}–{l.Item3}" : null, OpenItem(l.Item1))));
+                Card(sp, o.Loot.Select(l => (ItemIcon(l.Id), ItemName(l.Id),
+                    l.Max > 0 ? l.Min == l.Max ? $"× {l.Max}" : $"× {l.Min}–{l.Max}" : null, OpenItem(l.Id))));
             }
         }
 
